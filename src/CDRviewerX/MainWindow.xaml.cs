@@ -144,10 +144,10 @@ namespace CDRviewerX
 			iPreview = -1;
 
 			CdrReader reader = new CdrReader();
-			reader.method_0(filePath);
-			if (reader.method_7() == 0)
+			reader.OpenFile(filePath);
+			if (reader.ReadCdrHeader() == 0)
 			{
-				reader.method_1();
+				reader.CloseFile();
 
 				using (PackageArchive archive = PackageArchive.smethod_2(filePath, FileAccess.Read))
 				{
@@ -270,21 +270,21 @@ namespace CDRviewerX
 			{
 				int uVer;
 				int uPos;
-				reader.method_2(out uVer, out uPos);
-				reader.method_5(uVer);
-				reader.method_4(out uVer, uPos);
+				reader.ReadHeaderPair(out uVer, out uPos);
+				reader.FourCcToString(uVer);
+				reader.ReadBlock(out uVer, uPos);
 				// Integer division drops the remainder, so 1300 gives 13.
 				VersionText.Text = "文件版本: " + (uVer / 100).ToString();
 
-				reader.method_2(out uVer, out uPos);
-				string sSecondType = reader.method_5(uVer);
+				reader.ReadHeaderPair(out uVer, out uPos);
+				string sSecondType = reader.FourCcToString(uVer);
 				if (sSecondType == "DISP")
 				{
-					reader.method_4(out uVer, uPos);
-					// The new buffer is 10 bytes longer than byte_2, because the source is copied
-					// from offset 2 to offset 12. For a 100-byte byte_2 the buffer is 110 bytes,
+					reader.ReadBlock(out uVer, uPos);
+					// The new buffer is 10 bytes longer than Payload, because the source is copied
+					// from offset 2 to offset 12. For a 100-byte Payload the buffer is 110 bytes,
 					// and 98 bytes fill positions 12 through 109.
-					byte[] newPreview = new byte[reader.byte_2.Length + 10];
+					byte[] newPreview = new byte[reader.Payload.Length + 10];
 					// The first 12 bytes are a fixed header written ahead of the copied data so
 					// LoadBitmap can decode it.
 					newPreview[0] = 0x42;
@@ -297,7 +297,7 @@ namespace CDRviewerX
 					}
 					newPreview[10] = 62;
 					newPreview[11] = 0;
-					Array.Copy(reader.byte_2, 2, newPreview, 12, reader.byte_2.Length - 2);
+					Array.Copy(reader.Payload, 2, newPreview, 12, reader.Payload.Length - 2);
 					PreviewImage.Source = LoadBitmap(newPreview);
 					PreviewCaption.Text = "old thumbnail";
 					AuthorText.Text = "作者:";
@@ -308,7 +308,7 @@ namespace CDRviewerX
 					InfoTree.Items.Add("无预览");
 					PreviewImage.Source = null;
 				}
-				reader.method_1();
+				reader.CloseFile();
 			}
 		}
 		catch (Exception ex)
