@@ -26,6 +26,9 @@ public sealed class CdrReader
         if (num != 8)
         {
             MessageBox.Show("Ошибка чтения файла", "Ошибка!", MessageBoxButton.OK);
+            first = 0;
+            second = 0;
+            return;
         }
         fixed (byte* ptr = &this.headerBuffer[0])
         {
@@ -39,6 +42,8 @@ public sealed class CdrReader
         if (num != 4)
         {
             MessageBox.Show("Ошибка чтения файла", "Ошибка!", MessageBoxButton.OK);
+            value = 0;
+            return;
         }
         fixed (byte* ptr = &this.intBuffer[0])
         {

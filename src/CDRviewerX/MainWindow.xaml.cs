@@ -140,11 +140,19 @@ namespace CDRviewerX
 		}
 		try
 		{
-			// Reset first so paging stays disabled unless a thumbnail entry is found below.
+			// Reset first so paging stays disabled unless a thumbnail entry is found below, and so
+			// no preview or label of the previous file stays on screen.
 			iPreview = -1;
+			PreviewImage.Source = null;
+			PreviewCaption.Text = String.Empty;
+			VersionText.Text = String.Empty;
+			ProgramText.Text = String.Empty;
+			AuthorText.Text = String.Empty;
 
 			CdrReader reader = new CdrReader();
-			reader.OpenFile(filePath);
+			// The using closes the file also when a read below throws.
+			using (reader.OpenFile(filePath))
+			{
 			if (reader.ReadCdrHeader() == 0)
 			{
 				reader.CloseFile();
@@ -220,8 +228,8 @@ namespace CDRviewerX
 											break;
 										case "LastAuthor":
 											// Appends, so this relies on Author appearing earlier
-											// in the metadata. Otherwise the text is added to
-											// whatever the previous file left.
+											// in the metadata. Otherwise the text is added to an
+											// empty label.
 											AuthorText.Text += " / " + node.InnerText;
 											break;
 										case "CoreVersion":
@@ -309,6 +317,7 @@ namespace CDRviewerX
 					PreviewImage.Source = null;
 				}
 				reader.CloseFile();
+			}
 			}
 		}
 		catch (Exception ex)
@@ -430,18 +439,25 @@ namespace CDRviewerX
 				{
 					return;
 				}
+				string appGroup;
+				using (extApp)
+				{
 				// The default value of ".cdr" is the ProgID whose shell verbs Explorer reads. A
 				// missing value throws, and the catch shows the administrator hint.
-				string appGroup = extApp.GetValue(null).ToString();
+				appGroup = extApp.GetValue(null).ToString();
+				}
 				extApp = Registry.ClassesRoot.CreateSubKey(appGroup + "\\shell\\使用 CDRviewerX 查看\\command\\");
 				if (extApp == null)
 				{
 					return;
 				}
+				using (extApp)
+				{
 				string assemblyLocation = Assembly.GetExecutingAssembly().Location;
 				// The executable path and %1 are quoted so paths with spaces reach the app as
 				// single arguments.
 				extApp.SetValue(null, "\"" + assemblyLocation + "\" \"%1\"");
+				}
 				MessageBox.Show("添加成功", "CDR 查看器", MessageBoxButton.OK);
 			}
 			catch (Exception ex)
@@ -454,6 +470,11 @@ namespace CDRviewerX
 
 		private void LinkImage_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
+			// Nothing sets sFileType, and an empty name makes Process.Start throw.
+			if (sFileType.Length == 0)
+			{
+				return;
+			}
 			System.Diagnostics.Process.Start(sFileType);
 		}
 
