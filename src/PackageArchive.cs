@@ -11,7 +11,7 @@ public sealed class PackageArchive : IDisposable
     {
         this.zipArchive = archive;
     }
-    public static PackageArchive smethod_2(string path, FileAccess access)
+    public static PackageArchive Open(string path, FileAccess access)
     {
         FileStream stream = new FileStream(path, FileMode.Open, access, FileShare.Read);
         try
@@ -25,19 +25,19 @@ public sealed class PackageArchive : IDisposable
             throw;
         }
     }
-    public List<PackageArchive.ArchiveEntry> method_3()
+    public List<ArchiveEntry> ReadCentralDir()
     {
-        List<PackageArchive.ArchiveEntry> list = new List<PackageArchive.ArchiveEntry>();
+        List<ArchiveEntry> list = new List<ArchiveEntry>();
         foreach (ZipArchiveEntry entry in this.zipArchive.Entries)
         {
-            PackageArchive.ArchiveEntry item = new PackageArchive.ArchiveEntry();
-            item.string_0 = entry.FullName;
+            ArchiveEntry item = new ArchiveEntry();
+            item.FilenameInZip = entry.FullName;
             item.zipEntry = entry;
             list.Add(item);
         }
         return list;
     }
-    public void method_5(PackageArchive.ArchiveEntry entry, Stream stream)
+    public void ExtractFile(ArchiveEntry entry, Stream stream)
     {
         using (Stream source = entry.zipEntry.Open())
         {
@@ -53,7 +53,7 @@ public sealed class PackageArchive : IDisposable
     public sealed class ArchiveEntry
     {
         // The entry's path inside the archive.
-        public string string_0;
+        public string FilenameInZip;
         internal ZipArchiveEntry zipEntry;
     }
 }

@@ -157,27 +157,27 @@ namespace CDRviewerX
 			{
 				reader.CloseFile();
 
-				using (PackageArchive archive = PackageArchive.smethod_2(filePath, FileAccess.Read))
+				using (PackageArchive archive = PackageArchive.Open(filePath, FileAccess.Read))
 				{
-				List<PackageArchive.ArchiveEntry> list = archive.method_3();
+				List<PackageArchive.ArchiveEntry> list = archive.ReadCentralDir();
 
 				foreach (PackageArchive.ArchiveEntry item in list)
 				{
 					// If both a .bmp and a .png thumbnail exist, the one later in the list is
 					// shown.
-					if (System.IO.Path.GetFileName(item.string_0) == "thumbnail.bmp" || System.IO.Path.GetFileName(item.string_0) == "thumbnail.png")
+					if (System.IO.Path.GetFileName(item.FilenameInZip) == "thumbnail.bmp" || System.IO.Path.GetFileName(item.FilenameInZip) == "thumbnail.png")
 					{
 						MemoryStream thumbnail = new MemoryStream();
-						archive.method_5(item, thumbnail);
+						archive.ExtractFile(item, thumbnail);
 						PreviewImage.Source = LoadBitmap(thumbnail.ToArray());
 						PreviewCaption.Text = "缩略图";
 						// Index 0 stands for the thumbnail; pages count from 1.
 						iPreview = 0;
 					}
-					if (System.IO.Path.GetFileName(item.string_0) == "metadata.xml")
+					if (System.IO.Path.GetFileName(item.FilenameInZip) == "metadata.xml")
 					{
 						MemoryStream metadata = new MemoryStream();
-						archive.method_5(item, metadata);
+						archive.ExtractFile(item, metadata);
 						XmlDocument xmlDocument = new XmlDocument();
 						// With no resolver, loading the metadata never fetches external DTDs or
 						// entities.
@@ -359,15 +359,15 @@ namespace CDRviewerX
 				{
 					fileNamePng = "page" + newIndex.ToString(CultureInfo.InvariantCulture) + ".png";
 				}
-				using (PackageArchive archive = PackageArchive.smethod_2(sFileName, FileAccess.Read))
+				using (PackageArchive archive = PackageArchive.Open(sFileName, FileAccess.Read))
 				{
-				List<PackageArchive.ArchiveEntry> list = archive.method_3();
+				List<PackageArchive.ArchiveEntry> list = archive.ReadCentralDir();
 				foreach (PackageArchive.ArchiveEntry item in list)
 				{
-					if (System.IO.Path.GetFileName(item.string_0) == fileNameBmp || System.IO.Path.GetFileName(item.string_0) == fileNamePng)
+					if (System.IO.Path.GetFileName(item.FilenameInZip) == fileNameBmp || System.IO.Path.GetFileName(item.FilenameInZip) == fileNamePng)
 					{
 						MemoryStream thumbnail = new MemoryStream();
-						archive.method_5(item, thumbnail);
+						archive.ExtractFile(item, thumbnail);
 						PreviewImage.Source = LoadBitmap(thumbnail.ToArray());
 						// The caption always comes from the .bmp name, so a .png page is still
 						// labelled "page3".
@@ -397,15 +397,15 @@ namespace CDRviewerX
 				int newIndex = iPreview + 1;
 				string fileNameBmp = "page" + newIndex.ToString(CultureInfo.InvariantCulture) + ".bmp";
 				string fileNamePng = "page" + newIndex.ToString(CultureInfo.InvariantCulture) + ".png";
-				using (PackageArchive archive = PackageArchive.smethod_2(sFileName, FileAccess.Read))
+				using (PackageArchive archive = PackageArchive.Open(sFileName, FileAccess.Read))
 				{
-				List<PackageArchive.ArchiveEntry> list = archive.method_3();
+				List<PackageArchive.ArchiveEntry> list = archive.ReadCentralDir();
 				foreach (PackageArchive.ArchiveEntry item in list)
 				{
-					if (System.IO.Path.GetFileName(item.string_0) == fileNameBmp || System.IO.Path.GetFileName(item.string_0) == fileNamePng)
+					if (System.IO.Path.GetFileName(item.FilenameInZip) == fileNameBmp || System.IO.Path.GetFileName(item.FilenameInZip) == fileNamePng)
 					{
 						MemoryStream thumbnail = new MemoryStream();
-						archive.method_5(item, thumbnail);
+						archive.ExtractFile(item, thumbnail);
 						PreviewImage.Source = LoadBitmap(thumbnail.ToArray());
 						PreviewCaption.Text = System.IO.Path.GetFileNameWithoutExtension(fileNameBmp);
 						iPreview = newIndex;

@@ -42,15 +42,15 @@ public class ViewerTests
 				}
 			}
 		}
-		using (PackageArchive archive = PackageArchive.smethod_2(path, FileAccess.Read))
+		using (PackageArchive archive = PackageArchive.Open(path, FileAccess.Read))
 		{
-			var list = archive.method_3();
-			Assert.Equal(names, list.Select(item => item.string_0));
+			var list = archive.ReadCentralDir();
+			Assert.Equal(names, list.Select(item => item.FilenameInZip));
 			foreach (PackageArchive.ArchiveEntry item in list)
 			{
 				MemoryStream output = new MemoryStream();
-				archive.method_5(item, output);
-				Assert.Equal("content of " + item.string_0 + new string('x', 500), Encoding.UTF8.GetString(output.ToArray()));
+				archive.ExtractFile(item, output);
+				Assert.Equal("content of " + item.FilenameInZip + new string('x', 500), Encoding.UTF8.GetString(output.ToArray()));
 			}
 		}
 		// Dispose has closed the file, so nothing holds it any longer.
@@ -65,7 +65,7 @@ public class ViewerTests
 	{
 		string path = Path.GetTempFileName();
 		File.WriteAllText(path, "not a zip archive");
-		Assert.Throws<InvalidDataException>(() => PackageArchive.smethod_2(path, FileAccess.Read));
+		Assert.Throws<InvalidDataException>(() => PackageArchive.Open(path, FileAccess.Read));
 		File.Delete(path);
 	}
 }
