@@ -8,13 +8,13 @@ namespace CDRviewerX
         {
         }
 
-        protected override void OnStartup(StartupEventArgs startupEventArgs_0)
+        protected override void OnStartup(StartupEventArgs e)
         {
-            string[] args = startupEventArgs_0.Args;
+            string[] args = e.Args;
             // Only exactly one argument is stored; none or several leave ArgFilePath unset.
             if (args.Length == 1)
             { 
-                Properties["ArgFilePath"] = startupEventArgs_0.Args[0];
+                Properties["ArgFilePath"] = args[0];
             }            
         }
 
