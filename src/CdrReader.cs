@@ -22,8 +22,7 @@ public sealed class CdrReader
     }
     public unsafe void ReadHeaderPair(out int first, out int second)
     {
-        int num = this.fileStream.Read(this.headerBuffer, 0, 8);
-        if (num != 8)
+        if (this.fileStream.Read(this.headerBuffer, 0, 8) != 8)
         {
             MessageBox.Show("Ошибка чтения файла", "Ошибка!", MessageBoxButton.OK);
             first = 0;
@@ -38,8 +37,7 @@ public sealed class CdrReader
     }
     public unsafe void ReadInt32(out int value)
     {
-        int num = this.fileStream.Read(this.intBuffer, 0, 4);
-        if (num != 4)
+        if (this.fileStream.Read(this.intBuffer, 0, 4) != 4)
         {
             MessageBox.Show("Ошибка чтения файла", "Ошибка!", MessageBoxButton.OK);
             value = 0;
@@ -60,8 +58,7 @@ public sealed class CdrReader
             return;
         }
         this.Payload = new byte[length];
-        int num = this.fileStream.Read(this.Payload, 0, length);
-        if (num != length)
+        if (this.fileStream.Read(this.Payload, 0, length) != length)
         {
             MessageBox.Show("Ошибка чтения файла", "Ошибка!", MessageBoxButton.OK);
         }
@@ -90,13 +87,13 @@ public sealed class CdrReader
     }
     public void SkipBytes(int count)
     {
-        this.fileStream.Seek((long)count, SeekOrigin.Current);
+        this.fileStream.Seek(count, SeekOrigin.Current);
     }
     public int ReadCdrHeader()
     {
         int riffId;
-        int n = 0;
-        ReadHeaderPair(out riffId, out n);
+        int riffSize;
+        ReadHeaderPair(out riffId, out riffSize);
         int formType;
         ReadInt32(out formType);
         if (FourCcToString(riffId) != "RIFF" || FourCcToString(formType).Substring(0, 3) != "CDR")
@@ -106,7 +103,7 @@ public sealed class CdrReader
         }
         else
         {
-            return n;
+            return riffSize;
         }
     }
 }
