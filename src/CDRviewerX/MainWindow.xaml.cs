@@ -277,18 +277,18 @@ namespace CDRviewerX
 			else
 			{
 				int uVer;
-				int uPos;
-				reader.ReadHeaderPair(out uVer, out uPos);
+				int uSize;
+				reader.ReadHeaderPair(out uVer, out uSize);
 				reader.FourCcToString(uVer);
-				reader.ReadBlock(out uVer, uPos);
+				reader.ReadBlock(out uVer, uSize);
 				// Integer division drops the remainder, so 1300 gives 13.
 				VersionText.Text = "文件版本: " + (uVer / 100).ToString();
 
-				reader.ReadHeaderPair(out uVer, out uPos);
+				reader.ReadHeaderPair(out uVer, out uSize);
 				string sSecondType = reader.FourCcToString(uVer);
 				if (sSecondType == "DISP")
 				{
-					reader.ReadBlock(out uVer, uPos);
+					reader.ReadBlock(out uVer, uSize);
 					// The new buffer is 10 bytes longer than Payload, because the source is copied
 					// from offset 2 to offset 12. For a 100-byte Payload the buffer is 110 bytes,
 					// and 98 bytes fill positions 12 through 109.
