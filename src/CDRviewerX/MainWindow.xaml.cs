@@ -314,7 +314,6 @@ namespace CDRviewerX
 				else
 				{
 					InfoTree.Items.Add("无预览");
-					PreviewImage.Source = null;
 				}
 				reader.CloseFile();
 			}
